@@ -1,0 +1,9 @@
+namespace ScreenshotCapture.Core.Enums;
+
+public enum CaptureMode
+{
+    Region,
+    Window,
+    Fullscreen,
+    LastRegion
+}

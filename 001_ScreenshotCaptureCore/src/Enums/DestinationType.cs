@@ -1,0 +1,10 @@
+namespace ScreenshotCapture.Core.Enums;
+
+public enum DestinationType
+{
+    File,
+    Clipboard,
+    Printer,
+    Email,
+    ExternalCommand
+}

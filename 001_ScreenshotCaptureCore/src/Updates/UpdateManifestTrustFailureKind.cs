@@ -1,0 +1,9 @@
+namespace ScreenshotCapture.Core.Updates;
+
+public enum UpdateManifestTrustFailureKind
+{
+    MissingSignatureEnvelope,
+    MalformedSignatureEnvelope,
+    UnknownKeyId,
+    SignatureMismatch
+}
