@@ -26,8 +26,8 @@ public sealed record ElementPreset(
         new ElementPreset("Red Arrow", EditorTool.Arrow, "#FFFF0000", null, 2, null, 12),
         new ElementPreset("Yellow Highlight", EditorTool.Highlight, "#00000000", "#80FFFF00", 0, null, 12),
         new ElementPreset("Green Highlight", EditorTool.Highlight, "#00000000", "#8000FF00", 0, null, 12),
-        new ElementPreset("Bold Red Text", EditorTool.TextElement, "#FFFF0000", null, 0, "Segoe UI", 16),
-        new ElementPreset("Black Text", EditorTool.TextElement, "#FF000000", null, 0, "Segoe UI", 12),
-        new ElementPreset("Red Number", EditorTool.NumberElement, "#FFFF0000", "#FFCC0000", 2, null, 12),
+        new ElementPreset("Bold Red Text", EditorTool.Text, "#FFFF0000", null, 0, "Segoe UI", 16),
+        new ElementPreset("Black Text", EditorTool.Text, "#FF000000", null, 0, "Segoe UI", 12),
+        new ElementPreset("Red Number", EditorTool.Number, "#FFFF0000", "#FFCC0000", 2, null, 12),
     };
 }
