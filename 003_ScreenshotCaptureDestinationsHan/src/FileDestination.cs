@@ -23,7 +23,7 @@ public sealed class FileDestination : IDestinationHandler
         _configStore = configStore ?? throw new ArgumentNullException(nameof(configStore));
     }
 
-    public DestinationType Type => DestinationType.FileSave;
+    public DestinationType Type => DestinationType.File;
     public string DisplayName => "Save to file";
     public bool IsAvailable => true;
 

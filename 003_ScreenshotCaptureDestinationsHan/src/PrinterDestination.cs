@@ -10,7 +10,7 @@ namespace ScreenshotCapture.Destinations.Handlers;
 /// </summary>
 public sealed class PrinterDestination : IDestinationHandler
 {
-    public DestinationType Type => DestinationType.Print;
+    public DestinationType Type => DestinationType.Printer;
     public string DisplayName => "Send to printer";
     public bool IsAvailable => PrinterSettings.InstalledPrinters.Count > 0;
 
