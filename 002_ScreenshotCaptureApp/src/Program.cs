@@ -98,7 +98,7 @@ public static class Program
                     Log.Debug("SynchronizationContext set");
 
                     Log.Debug("Creating App instance");
-                    _ = new App();
+                    new App();
                     Log.Debug("App instance created");
                 });
                 // Application.Start blocks until the UI shuts down.

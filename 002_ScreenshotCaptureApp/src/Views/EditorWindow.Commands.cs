@@ -1057,7 +1057,7 @@ public sealed partial class EditorWindow
             ? SelectionHandle.None
             : ElementGeometry.HitHandle(
                 _selectedElement, pos.X, pos.Y,
-                tolerance: ToImage(HandleScreenRadius),
+                radius: ToImage(HandleScreenRadius),
                 rotateOffset: ToImage(RotateScreenOffset));
     }
 
@@ -1137,7 +1137,7 @@ public sealed partial class EditorWindow
             {
                 // Stem from the top-centre handle to the rotate handle.
                 var topCentre = handles
-                    .First(h => h.Handle == SelectionHandle.TopCentre).Point;
+                    .First(h => h.Handle == SelectionHandle.N).Point;
                 var rotate = handles
                     .First(h => h.Handle == SelectionHandle.Rotate).Point;
                 layer.Children.Add(new Microsoft.UI.Xaml.Shapes.Line

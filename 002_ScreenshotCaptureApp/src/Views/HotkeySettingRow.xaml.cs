@@ -119,7 +119,7 @@ public sealed partial class HotkeySettingRow : UserControl
 
         // PrintScreen is usually delivered only on release, so recording it here would miss it;
         // the key-up handler records it instead.
-        if (e.Key == VirtualKey.PrintScreen)
+        if (e.Key == VirtualKey.Snapshot)
         {
             // PrintScreen is recorded on key release.
             return;
@@ -130,7 +130,7 @@ public sealed partial class HotkeySettingRow : UserControl
 
     private void OnRecorderPreviewKeyUp(object sender, KeyRoutedEventArgs e)
     {
-        if (e.Key != VirtualKey.PrintScreen)
+        if (e.Key != VirtualKey.Snapshot)
         {
             return;
         }

@@ -83,7 +83,7 @@ public sealed partial class SettingsWindow : Window
         [
             (CaptureMode.Region, "Region"),
             (CaptureMode.Window, "Window"),
-            (CaptureMode.FullScreen, "Full screen"),
+            (CaptureMode.Fullscreen, "Full screen"),
             (CaptureMode.LastRegion, "Last region")
         ];
         for (var index = 0; index < captures.Length; index++)
