@@ -605,12 +605,14 @@ public sealed partial class EditorWindow
                 return;
             }
 
-            LoadImageToCanvas(ActiveSession, _activeBaseImage, _activeCanvas);
+            // Rendered with the elements, which an undone crop brings back and a rotate keeps.
+            var imageData = ActiveSession.RenderPreview(_editingText);
+            LoadImageToCanvas(ActiveSession, _activeBaseImage, _activeCanvas, imageData);
             UpdateStatusBar();
 
             if (CaptureClipboardCoordinator.ShouldAutoCopy(_configStore.Current))
             {
-                _ = CopyToClipboardAsync(ActiveSession.CurrentImage);
+                _ = CopyToClipboardAsync(imageData);
             }
         });
 
