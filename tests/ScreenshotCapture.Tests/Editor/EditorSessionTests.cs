@@ -124,6 +124,10 @@ public class EditorSessionTests
         // A region running off the image keeps only the part over it.
         session.ApplyCrop(new ScreenRect(90, 80, 50, 50));
         Assert.Equal((10, 20), (session.ImageWidth, session.ImageHeight));
+
+        // A drag along one axis leaves nothing to keep, so the image stays as it is.
+        session.ApplyCrop(new ScreenRect(0, 5, 8, 0));
+        Assert.Equal((10, 20), (session.ImageWidth, session.ImageHeight));
     }
 
     [Fact]
