@@ -59,6 +59,8 @@ public partial class App : Application
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
         Log.Info("OnLaunched starting");
+        // The tray keeps running with no window open; only Shutdown's Exit ends the program.
+        DispatcherShutdownMode = DispatcherShutdownMode.OnExplicitShutdown;
         _dispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
         Log.Debug($"DispatcherQueue obtained: {_dispatcherQueue != null}");
         Log.Debug("Firing InitializeAsync (not awaited, runs on dispatcher)");
