@@ -17,8 +17,13 @@ public static class Program
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern int MessageBoxW(IntPtr hWnd, string text, string caption, uint type);
 
+    [DllImport("kernel32.dll")]
+    private static extern bool AttachConsole(int processId);
+
+    // A synchronous Main: the compiler's hidden entry point for an async Main would not carry
+    // [STAThread], and WinUI, the clipboard and file pickers need the UI thread to be STA.
     [STAThread]
-    public static async Task Main(string[] args)
+    public static void Main(string[] args)
     {
         try
         {
@@ -60,7 +65,14 @@ public static class Program
             Log.Debug("Checking CLI arguments");
             // CLI commands run before the mutex is taken, so they work while the tray app is
             // already running.
-            if (await CliHandler.TryHandleCliAsync(args).ConfigureAwait(false))
+            // A WinExe has no console of its own: the command line's output goes to the console
+            // it was started from (-1 is ATTACH_PARENT_PROCESS).
+            if (args.Length > 0)
+            {
+                AttachConsole(-1);
+            }
+
+            if (CliHandler.TryHandleCliAsync(args).GetAwaiter().GetResult())
             {
                 Log.Info("CLI handler consumed the arguments; exiting");
                 return;
@@ -107,9 +119,7 @@ public static class Program
             finally
             {
                 Log.Debug("Releasing single-instance mutex");
-                // ReleaseMutex must run on the thread that acquired the mutex. The
-                // ConfigureAwait(false) before this point may have moved the continuation to
-                // another thread.
+                // ReleaseMutex must run on the thread that acquired the mutex.
                 _singleInstanceMutex!.ReleaseMutex();
                 _singleInstanceMutex.Dispose();
                 Log.Info("=== ScreenshotCapture shutdown complete ===");

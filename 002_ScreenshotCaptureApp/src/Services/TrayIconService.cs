@@ -101,7 +101,7 @@ public sealed class TrayIconService : IDisposable
             Icon = _icon,
             ContextMenuMode = AutomationCompatibility.Enabled
                 ? ContextMenuMode.PopupMenu
-                : ContextMenuMode.ActiveWindow,
+                : ContextMenuMode.SecondWindow,
             // Deterministic GUID from the Id string: stays stable across restarts
             // as long as this Id is unchanged.
             Id = TrayIcon.CreateUniqueGuidFromString("ScreenshotCapture.Tray"),
@@ -196,7 +196,7 @@ public sealed class TrayIconService : IDisposable
 
         try
         {
-            _taskbarIcon.ForceCreate(efficiencyMode: false);
+            _taskbarIcon.ForceCreate(enablesEfficiencyMode: false);
         }
         catch (InvalidOperationException ex)
         {
@@ -206,7 +206,7 @@ public sealed class TrayIconService : IDisposable
             // The Id is the same on every run, so an icon still registered under it can make
             // creation fail. There is only one retry: a second failure propagates out of Show.
             _taskbarIcon.TrayIcon.TryRemove();
-            _taskbarIcon.ForceCreate(efficiencyMode: false);
+            _taskbarIcon.ForceCreate(enablesEfficiencyMode: false);
         }
     }
 
