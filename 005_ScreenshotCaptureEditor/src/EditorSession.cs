@@ -352,25 +352,35 @@ public sealed class EditorSession
     }
 
     /// <summary>
-    /// Rotates the base image by the specified number of degrees.
-    /// The operation is undoable.
+    /// Rotates the base image by the specified number of degrees, rendering all
+    /// existing elements onto the image first and clearing the element overlay,
+    /// as a crop does. The operation is undoable.
     /// </summary>
     public void ApplyRotate(float degrees)
     {
         var before = _currentImage;
+        var originalElements = new List<EditorElement>(_elements);
+        // Shapes are burned in before turning because their coordinates would no longer line up
+        // with the rotated image.
+        var flattened = _elements.Count > 0
+            ? ElementRenderer.RenderElements(_currentImage, GetElements())
+            : _currentImage;
         // Computed once up front, so repeated undo and redo swap between the same two arrays.
-        var after = RotateOperation.Rotate(_currentImage, degrees);
+        var after = RotateOperation.Rotate(flattened, degrees);
 
         _undoRedo.Push(new UndoableAction(
             $"Rotate {degrees}°",
             () =>
             {
                 _currentImage = after;
+                _elements.Clear();
                 OnImageChanged();
             },
             () =>
             {
                 _currentImage = before;
+                _elements.Clear();
+                _elements.AddRange(originalElements);
                 OnImageChanged();
             }));
     }

@@ -131,17 +131,23 @@ public class EditorSessionTests
     }
 
     [Fact]
-    public void ApplyRotate90_TurnsClockwiseAndSwapsWidthAndHeight()
+    public void ApplyRotate90_TurnsClockwise_BurningElementsIn_AndUndoRestoresThem()
     {
         var session = new EditorSession(Pattern(100, 60));
         var topLeft = Pixel(session.CurrentImage, 0, 0);
+        var rect = new RectangleElement { Bounds = new(70, 10, 20, 10), FillColor = "#FF0000FF" };
+        session.AddElement(rect);
 
         session.ApplyRotate(90);
 
         Assert.Equal((60, 100), (session.ImageWidth, session.ImageHeight));
         Assert.Equal(topLeft, Pixel(session.CurrentImage, 59, 0));
+        // The shape's centre (80, 15) turns to (60 - 1 - 15, 80).
+        Assert.Equal(Blue, Pixel(session.CurrentImage, 44, 80));
+        Assert.Empty(session.GetElements());
         session.Undo();
         Assert.Equal((100, 60), (session.ImageWidth, session.ImageHeight));
+        Assert.Same(rect, Assert.Single(session.GetElements()));
     }
 
     [Theory]
