@@ -462,18 +462,32 @@ public sealed class EditorSession
     /// <summary>
     /// Renders the current base image with all elements onto a new image and
     /// updates <see cref="CurrentImage"/>. All elements are cleared after the
-    /// flatten operation completes.
+    /// flatten operation completes. The operation is undoable, as a crop is.
     /// </summary>
     /// <returns>The flattened image bytes.</returns>
     public byte[] FlattenToImage()
     {
         var all = GetElements();
-        // Unlike crop, this is not pushed to history; the removed elements cannot be restored by
-        // undo, and earlier history entries may still refer to them.
+        var before = _currentImage;
+        var originalElements = new List<EditorElement>(_elements);
+        // Pushed to history like crop, so undo brings the image and the elements back before any
+        // earlier entry that refers to them runs.
         var rendered = ElementRenderer.RenderElements(_currentImage, all);
-        _currentImage = rendered;
-        _elements.Clear();
-        OnImageChanged();
+        _undoRedo.Push(new UndoableAction(
+            "Flatten",
+            () =>
+            {
+                _currentImage = rendered;
+                _elements.Clear();
+                OnImageChanged();
+            },
+            () =>
+            {
+                _currentImage = before;
+                _elements.Clear();
+                _elements.AddRange(originalElements);
+                OnImageChanged();
+            }));
         return rendered;
     }
 

@@ -190,14 +190,24 @@ public class EditorSessionTests
     [Fact]
     public void FlattenToImage_BurnsElementsInAndClearsThem()
     {
-        var session = new EditorSession(Pattern());
-        session.AddElement(new RectangleElement { Bounds = new(10, 10, 20, 20), FillColor = "#FF0000FF" });
+        var original = Pattern();
+        var session = new EditorSession(original);
+        var rect = new RectangleElement { Bounds = new(10, 10, 20, 20), FillColor = "#FF0000FF" };
+        session.AddElement(rect);
 
         var flat = session.FlattenToImage();
 
         Assert.Same(flat, session.CurrentImage);
         Assert.Empty(session.GetElements());
         Assert.Equal(Blue, Pixel(flat, 20, 20));
+
+        // Undo and redo take the flatten back and forth, as they do a crop.
+        session.Undo();
+        Assert.Same(original, session.CurrentImage);
+        Assert.Same(rect, Assert.Single(session.GetElements()));
+        session.Redo();
+        Assert.Same(flat, session.CurrentImage);
+        Assert.Empty(session.GetElements());
     }
 
     [Fact]
