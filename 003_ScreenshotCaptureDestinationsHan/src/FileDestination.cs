@@ -52,12 +52,19 @@ public sealed class FileDestination : IDestinationHandler
         // Sanitizing runs after placeholders are resolved, so characters produced by the pattern
         // are also replaced. For example, pattern "Shot_{counter}" on the seventh save gives
         // "Shot_7.png".
-        var fileName = SanitizeFileName(ResolvePlaceholders(pattern, DateTime.Now)) + "." + ext;
+        var name = SanitizeFileName(ResolvePlaceholders(pattern, DateTime.Now));
+        var fileName = name + "." + ext;
 
         // The directory is normalized on its own so the prefix check compares two paths produced
         // the same way.
         var normalizedDir = Path.GetFullPath(directory);
         var fullPath = Path.GetFullPath(Path.Combine(normalizedDir, fileName));
+        // A name already taken, such as a second save within the same second, gets a number, so no
+        // earlier file is replaced: "shot.png", then "shot_2.png".
+        for (var n = 2; File.Exists(fullPath); n++)
+        {
+            fullPath = Path.GetFullPath(Path.Combine(normalizedDir, $"{name}_{n}.{ext}"));
+        }
 
         // Guard against path traversal: {fileName} is sanitized above, but enforce the
         // invariant here too so the safety guarantee is explicit in code.

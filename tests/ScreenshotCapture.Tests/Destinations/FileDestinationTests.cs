@@ -35,4 +35,19 @@ public sealed class FileDestinationTests
 
         Assert.True(File.Exists(Path.Combine(temp.Out, expected)));
     }
+
+    [Fact]
+    public async Task SecondSaveUnderTheSameName_KeepsTheFirstFile()
+    {
+        // A fixed name, as two saves within one second get under the default per-second pattern.
+        using var temp = await TempSettings.CreateAsync(s => (s.FileNamePattern, s.DefaultFileFormat) = ("shot", "png"));
+        var destination = new FileDestination(temp.Store);
+        var first = TempSettings.Png();
+
+        await destination.SendAsync(first, "ignored.png");
+        await destination.SendAsync([1, 2, 3], "ignored.png");
+
+        Assert.Equal(first, File.ReadAllBytes(Path.Combine(temp.Out, "shot.png")));
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(Path.Combine(temp.Out, "shot_2.png")));
+    }
 }
