@@ -167,18 +167,24 @@ public static class CliHandler
         string outputDir = settings.OutputDirectory;
         Directory.CreateDirectory(outputDir);
 
-        // The three time values are read from the clock separately. A capture taken across a
-        // second boundary could have {date} and {time} that disagree with {timestamp}.
-        string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+        // The clock is read once, so {date} and {time} always agree with {timestamp}.
+        DateTime now = DateTime.Now;
+        string timestamp = now.ToString("yyyyMMdd_HHmmss");
         string fileName = settings.FileNamePattern
             .Replace("{timestamp}", timestamp)
-            .Replace("{date}", DateTime.Now.ToString("yyyyMMdd"))
-            .Replace("{time}", DateTime.Now.ToString("HHmmss"));
+            .Replace("{date}", now.ToString("yyyyMMdd"))
+            .Replace("{time}", now.ToString("HHmmss"));
 
         // The extension comes from settings, with or without a leading dot. For example, ".png"
         // and "png" both give "shot.png".
         string extension = settings.DefaultFileFormat.TrimStart('.');
         string fullPath = Path.Combine(outputDir, fileName + "." + extension);
+        // A name already taken, such as a second capture within the same second, gets a number, so
+        // no earlier file is replaced.
+        for (int n = 2; File.Exists(fullPath); n++)
+        {
+            fullPath = Path.Combine(outputDir, $"{fileName}_{n}.{extension}");
+        }
 
         byte[] encoded = ImageFileEncoder.Encode(result.ImageData, extension, settings.JpegQuality);
         await File.WriteAllBytesAsync(fullPath, encoded).ConfigureAwait(false);

@@ -247,13 +247,13 @@ public sealed class TrayIconService : IDisposable
         }
 
         // Re-evaluate the clipboard image state so the paste item reflects it.
-        if (args.MouseEvent is not MouseEvent.IconLeftMouseUp || _pasteMenuItem == null)
+        if (args.MouseEvent is not (MouseEvent.IconLeftMouseUp or MouseEvent.IconRightMouseDown) || _pasteMenuItem == null)
         {
             return;
         }
 
-        // The clipboard is only read on a left button release. Other mouse events leave the paste
-        // item in whatever state it was last given.
+        // The clipboard is read on a left button release and on the right button press that comes
+        // before the context menu opens. Other mouse events leave the paste item as it is.
         var hasImage = InsertOperation.ClipboardHasImage();
         Log.Debug($"Tray paste availability checked: hasImage={hasImage}", nameof(OnTrayMouseEvent), "C:\\Users\\devuser\\repos\\ScreenshotCapture\\src\\ScreenshotCapture.App\\Services\\TrayIconService.cs");
 

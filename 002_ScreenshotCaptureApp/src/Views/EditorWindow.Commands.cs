@@ -270,7 +270,8 @@ public sealed partial class EditorWindow
             var index = Array.IndexOf(ThicknessSteps, (int)Math.Round(ActiveSession.CurrentStrokeThickness));
             if (index < 0)
             {
-                index = 0;   // unknown previous value: snap in from the finest end
+                // Not a preset: start from the largest preset below it, so the step goes up.
+                index = Array.FindLastIndex(ThicknessSteps, step => step < ActiveSession.CurrentStrokeThickness);
             }
 
             // At 20, the last preset, nothing happens, so repeated presses stop at the top.

@@ -205,6 +205,10 @@ public sealed partial class SettingsWindow : Window
         catch (Exception ex)
         {
             Log.Error(ex, "Settings: failed to save configuration.");
+            // The window stays open and shows the error, so Save can be tried again.
+            HotkeyInfoBar.Title = "Settings could not be saved";
+            HotkeyInfoBar.Message = ex.Message;
+            HotkeyInfoBar.IsOpen = true;
             return;
         }
 
@@ -214,6 +218,7 @@ public sealed partial class SettingsWindow : Window
             // lose any earlier "Not active" message.
             _hotkeyFailures = new Dictionary<CaptureMode, int>(failures);
             RefreshHotkeyMessages();
+            HotkeyInfoBar.Title = "Some shortcuts could not be registered";
             HotkeyInfoBar.Message = $"{string.Join(", ", failures.Keys.Select(mode => hotkeys[mode].ToString()))}. Choose a different shortcut or close the app that uses it.";
             HotkeyInfoBar.IsOpen = true;
             // The window stays open on partial failure so the user sees which shortcuts did not
