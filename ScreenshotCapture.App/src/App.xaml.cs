@@ -75,7 +75,7 @@ public partial class App : Application
 
         try
         {
-            // Phase 1: Show tray icon IMMEDIATELY - no heavy initialization
+            // Show the tray icon first, before any heavy initialization
             ShowTrayIconImmediately();
 
             // Load config
@@ -89,7 +89,7 @@ public partial class App : Application
             _captureService = new CaptureService();
 
             // Build destination service with all built-in handlers
-            var handlers = new List<IDestinationHandler>(5)
+            var handlers = new List<IDestinationHandler>
             {
                 new FileDestination(configStore),
                 new ClipboardDestination(),
@@ -442,7 +442,7 @@ public partial class App : Application
         var presented = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 
         string tabTitle = result.Mode.ToString();
-        Log.Debug($"Dispatching EditorWindow tab to UI thread");
+        Log.Debug("Dispatching EditorWindow tab to UI thread");
         if (_dispatcherQueue is null)
         {
             Log.Warn("ShowCaptureInEditorAsync: dispatcher unavailable — editor not shown");
@@ -590,7 +590,7 @@ public partial class App : Application
         // RunContinuationsAsynchronously keeps the awaiting capture workflow from resuming inline
         // on the dispatcher callback that completes this source.
         var tcs = new TaskCompletionSource<ScreenRect?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        Log.Debug($"Dispatching RegionSelectionWindow to UI thread");
+        Log.Debug("Dispatching RegionSelectionWindow to UI thread");
 
         if (_dispatcherQueue?.TryEnqueue(() =>
         {
@@ -684,8 +684,7 @@ public partial class App : Application
             // passed through without ever activating the window.
             if (selectionTask.IsCompleted)
             {
-                TaskCompletionSource<ScreenRect?> completedTcs = tcs;
-                completedTcs.TrySetResult(await selectionTask);
+                tcs.TrySetResult(await selectionTask);
                 return;
             }
 
@@ -764,12 +763,11 @@ public partial class App : Application
 
     private void OnExitRequested()
     {
-        UpdateService? updates = _updateService;
         // An available, unapplied update is installed on exit; if applying succeeds, exit is left
         // to the update path instead of Shutdown.
-        if (updates is { IsUpdateAvailable: true, IsUpdateApplied: false })
+        if (_updateService is { IsUpdateAvailable: true, IsUpdateApplied: false })
         {
-            _updateService!.ApplyUpdate(true);
+            _updateService.ApplyUpdate(true);
             if (_updateService.IsUpdateApplied)
             {
                 return;
@@ -835,7 +833,7 @@ public partial class App : Application
             {
                 var aboutWindow = new AboutWindow(_updateService);
                 aboutWindow.Activate();
-                Log.Debug($"AboutWindow activated");
+                Log.Debug("AboutWindow activated");
             }
             catch (Exception ex)
             {
@@ -859,7 +857,7 @@ public partial class App : Application
             var settingsWindow = new SettingsWindow(_configStore, _hotkeyRegistrar);
             TrackWindow(settingsWindow);
             settingsWindow.Activate();
-            Log.Debug($"SettingsWindow activated");
+            Log.Debug("SettingsWindow activated");
         });
     }
 

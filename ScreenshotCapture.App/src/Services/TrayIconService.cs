@@ -88,11 +88,11 @@ public sealed class TrayIconService : IDisposable
 
         // Icon stays a strong root for the TaskbarIcon lifetime, so it cannot be
         // collected while the tray still reads it.
-        Log.Debug("Creating app icon", "Show", "C:\\Users\\devuser\\repos\\ScreenshotCapture\\src\\ScreenshotCapture.App\\Services\\TrayIconService.cs");
+        Log.Debug("Creating app icon");
         _icon = AppIcon.CreateIcon();
-        Log.Debug("App icon created", "Show", "C:\\Users\\devuser\\repos\\ScreenshotCapture\\src\\ScreenshotCapture.App\\Services\\TrayIconService.cs");
+        Log.Debug("App icon created");
 
-        Log.Debug("Creating TaskbarIcon", "Show", "C:\\Users\\devuser\\repos\\ScreenshotCapture\\src\\ScreenshotCapture.App\\Services\\TrayIconService.cs");
+        Log.Debug("Creating TaskbarIcon");
         // AutomationCompatibility.Enabled picks the menu mode here and, in ConfigureMenuAction,
         // whether items use commands or Click. Both choices follow the same flag.
         _taskbarIcon = new TaskbarIcon
@@ -110,9 +110,9 @@ public sealed class TrayIconService : IDisposable
         var xamlDoubleClickCommand = new XamlUICommand();
         xamlDoubleClickCommand.ExecuteRequested += (_, _) => EditorRequested?.Invoke(this, EventArgs.Empty);
         _taskbarIcon.DoubleClickCommand = xamlDoubleClickCommand;
-        Log.Debug("TaskbarIcon instance created", "Show", "C:\\Users\\devuser\\repos\\ScreenshotCapture\\src\\ScreenshotCapture.App\\Services\\TrayIconService.cs");
+        Log.Debug("TaskbarIcon instance created");
 
-        Log.Debug("Building context menu", "Show", "C:\\Users\\devuser\\repos\\ScreenshotCapture\\src\\ScreenshotCapture.App\\Services\\TrayIconService.cs");
+        Log.Debug("Building context menu");
         var contextMenu = new MenuFlyout();
         _contextMenu = contextMenu;
 
@@ -159,7 +159,7 @@ public sealed class TrayIconService : IDisposable
 
         AutomationCompatibility.AttachCurrentThreadWindows();
 
-        Log.Debug("Context menu built, calling ForceCreate", "Show", "C:\\Users\\devuser\\repos\\ScreenshotCapture\\src\\ScreenshotCapture.App\\Services\\TrayIconService.cs");
+        Log.Debug("Context menu built, calling ForceCreate");
         ApplyTrayMenuMinWidth();
         CreateTrayIconWithRetry();
         // Hooked only after the icon exists. Dispose unhooks it before disposing the TaskbarIcon.
@@ -169,7 +169,7 @@ public sealed class TrayIconService : IDisposable
         // only known after HookHostedFlyoutIfMoved. The first call sized the items while they were
         // still in the original flyout.
         ApplyTrayMenuMinWidth();
-        Log.Info("TrayIconService.Show complete: icon visible in system tray", "Show", "C:\\Users\\devuser\\repos\\ScreenshotCapture\\src\\ScreenshotCapture.App\\Services\\TrayIconService.cs");
+        Log.Info("TrayIconService.Show complete: icon visible in system tray");
     }
 
     private static void ConfigureMenuAction(MenuFlyoutItem item, Action action)
@@ -201,8 +201,7 @@ public sealed class TrayIconService : IDisposable
         catch (InvalidOperationException ex)
         {
             Log.Warn(
-                $"ForceCreate failed ({ex.Message}); removing leftover icon and retrying",
-                nameof(CreateTrayIconWithRetry), "C:\\Users\\devuser\\repos\\ScreenshotCapture\\src\\ScreenshotCapture.App\\Services\\TrayIconService.cs");
+                $"ForceCreate failed ({ex.Message}); removing leftover icon and retrying");
             // The Id is the same on every run, so an icon still registered under it can make
             // creation fail. There is only one retry: a second failure propagates out of Show.
             _taskbarIcon.TrayIcon.TryRemove();
@@ -235,7 +234,7 @@ public sealed class TrayIconService : IDisposable
     /// </summary>
     private void OnTrayMenuOpening(object? sender, object args)
     {
-        Log.Debug($"Tray flyout opening: thread={Environment.CurrentManagedThreadId}, dispatcherAccess={_dispatcher?.HasThreadAccess}", nameof(OnTrayMenuOpening), "C:\\Users\\devuser\\repos\\ScreenshotCapture\\src\\ScreenshotCapture.App\\Services\\TrayIconService.cs");
+        Log.Debug($"Tray flyout opening: thread={Environment.CurrentManagedThreadId}, dispatcherAccess={_dispatcher?.HasThreadAccess}");
         ShellPopupNative.HideOverflowFlyouts();
     }
 
@@ -243,7 +242,7 @@ public sealed class TrayIconService : IDisposable
     {
         if (args.MouseEvent is MouseEvent.IconLeftMouseUp or MouseEvent.IconMiddleMouseDown)
         {
-            Log.Debug($"Tray mouse {args.MouseEvent}: thread={Environment.CurrentManagedThreadId}, dispatcherAccess={_dispatcher?.HasThreadAccess}", nameof(OnTrayMouseEvent), "C:\\Users\\devuser\\repos\\ScreenshotCapture\\src\\ScreenshotCapture.App\\Services\\TrayIconService.cs");
+            Log.Debug($"Tray mouse {args.MouseEvent}: thread={Environment.CurrentManagedThreadId}, dispatcherAccess={_dispatcher?.HasThreadAccess}");
         }
 
         // Re-evaluate the clipboard image state so the paste item reflects it.
@@ -255,7 +254,7 @@ public sealed class TrayIconService : IDisposable
         // The clipboard is read on a left button release and on the right button press that comes
         // before the context menu opens. Other mouse events leave the paste item as it is.
         var hasImage = InsertOperation.ClipboardHasImage();
-        Log.Debug($"Tray paste availability checked: hasImage={hasImage}", nameof(OnTrayMouseEvent), "C:\\Users\\devuser\\repos\\ScreenshotCapture\\src\\ScreenshotCapture.App\\Services\\TrayIconService.cs");
+        Log.Debug($"Tray paste availability checked: hasImage={hasImage}");
 
         // MenuFlyoutItem is a DependencyObject — call on UI thread
         if (_dispatcher is not null && !_dispatcher.HasThreadAccess)
@@ -267,13 +266,13 @@ public sealed class TrayIconService : IDisposable
         else
         {
             _pasteMenuItem.IsEnabled = hasImage;
-            Log.Debug("Tray paste availability applied", nameof(OnTrayMouseEvent), "C:\\Users\\devuser\\repos\\ScreenshotCapture\\src\\ScreenshotCapture.App\\Services\\TrayIconService.cs");
+            Log.Debug("Tray paste availability applied");
         }
     }
 
     private void OnTrayMenuOpened(object? sender, object args)
     {
-        Log.Debug($"Tray flyout opened: thread={Environment.CurrentManagedThreadId}, dispatcherAccess={_dispatcher?.HasThreadAccess}", nameof(OnTrayMenuOpened), "C:\\Users\\devuser\\repos\\ScreenshotCapture\\src\\ScreenshotCapture.App\\Services\\TrayIconService.cs");
+        Log.Debug($"Tray flyout opened: thread={Environment.CurrentManagedThreadId}, dispatcherAccess={_dispatcher?.HasThreadAccess}");
         if (_dispatcher is not null)
         {
             // Queued at Low priority so it runs after higher-priority work already queued on the
@@ -373,7 +372,7 @@ public sealed class TrayIconService : IDisposable
         }
         catch (Exception ex)
         {
-            Log.Debug($"Tray context menu Hide skipped: {ex.GetType().Name}", nameof(HideContextMenuCore), "C:\\Users\\devuser\\repos\\ScreenshotCapture\\src\\ScreenshotCapture.App\\Services\\TrayIconService.cs");
+            Log.Debug($"Tray context menu Hide skipped: {ex.GetType().Name}");
         }
     }
 
@@ -403,7 +402,7 @@ public sealed class TrayIconService : IDisposable
 
         // Set first so a repeated or re-entrant Dispose returns at once.
         _disposed = true;
-        Log.Debug("TrayIconService.Dispose: cleaning up", "Dispose", "C:\\Users\\devuser\\repos\\ScreenshotCapture\\src\\ScreenshotCapture.App\\Services\\TrayIconService.cs");
+        Log.Debug("TrayIconService.Dispose: cleaning up");
 
         if (_contextMenu is not null)
         {
@@ -426,7 +425,7 @@ public sealed class TrayIconService : IDisposable
         _taskbarIcon?.Dispose();
         _icon?.Dispose();
 
-        Log.Debug("TrayIconService disposed", "Dispose", "C:\\Users\\devuser\\repos\\ScreenshotCapture\\src\\ScreenshotCapture.App\\Services\\TrayIconService.cs");
+        Log.Debug("TrayIconService disposed");
     }
 }
 
