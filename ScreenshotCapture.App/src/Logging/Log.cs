@@ -97,7 +97,7 @@ internal static class Log
         }
     }
 
-    internal static string FormatLineForTests(string level, string message, string caller, string sourceFileNameWithoutExtension)
+    internal static string FormatLine(string level, string message, string caller, string sourceFileNameWithoutExtension)
     {
         var timestamp = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff");
         return $"{timestamp}Z [{level}] [{sourceFileNameWithoutExtension}.{caller}] {message}{Environment.NewLine}";
@@ -207,7 +207,7 @@ internal static class Log
             var sourceFile = Path.GetFileNameWithoutExtension(filePath);
             // A line looks like "2024-01-02 03:04:05.678Z [INFO ] [Log.Initialize] text" followed
             // by a newline.
-            var logLine = $"{FormatLineForTests(level, message, caller, sourceFile)}";
+            var logLine = FormatLine(level, message, caller, sourceFile);
             var byteCount = Utf8NoBom.GetByteCount(logLine);
 
             // Rotation, append and size update share one lock so the running size matches what was
