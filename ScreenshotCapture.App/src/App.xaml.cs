@@ -611,7 +611,7 @@ public partial class App : Application
         TaskCompletionSource<ScreenRect?> tcs,
         CancellationToken cancellationToken)
     {
-        RegionSelectionWindow? windowForClose = null;
+        RegionSelectionWindow? selectionWindow = null;
         CancellationTokenRegistration cancellationRegistration = default;
         // A cancellation that arrives before the window is shown or a selection made must still
         // close the overlay, so the link closes it through the dispatcher and only then lets the
@@ -625,7 +625,7 @@ public partial class App : Application
             }
 
             Log.Debug("Creating RegionSelectionWindow");
-            windowForClose = new RegionSelectionWindow(frame);
+            selectionWindow = new RegionSelectionWindow(frame);
             cancellationRegistration = RegionSelectionCancellation.Link(cancellationToken, tcs, afterClosed =>
             {
                 // Closing must happen on the UI thread that owns RegionSelectionWindow.
@@ -633,7 +633,7 @@ public partial class App : Application
                 {
                     try
                     {
-                        windowForClose.CancelSelection();
+                        selectionWindow.CancelSelection();
                     }
                     catch
                     {
@@ -670,7 +670,7 @@ public partial class App : Application
             }
 
             Log.Debug("Preparing RegionSelectionWindow background");
-            await windowForClose.PrepareAsync(cancellationToken);
+            await selectionWindow.PrepareAsync(cancellationToken);
             timing.Mark("overlay_image_ready");
             // PrepareAsync can span a cancellation; a completed tcs means the overlay was already
             // closed and must not be activated.
@@ -679,7 +679,7 @@ public partial class App : Application
                 return;
             }
 
-            Task<ScreenRect?> selectionTask = windowForClose.GetSelectionAsync();
+            Task<ScreenRect?> selectionTask = selectionWindow.GetSelectionAsync();
             // A selection that is already complete (for example, cancelled during preparation) is
             // passed through without ever activating the window.
             if (selectionTask.IsCompleted)
@@ -689,10 +689,10 @@ public partial class App : Application
             }
 
             Log.Debug("Activating RegionSelectionWindow");
-            windowForClose.Activate();
+            selectionWindow.Activate();
             timing.Mark("overlay_activated");
 
-            ScreenRect? result = await windowForClose.GetSelectionAsync();
+            ScreenRect? result = await selectionWindow.GetSelectionAsync();
             Log.Debug($"RegionSelectionWindow result: {(result != null ? $"{result.Value.Width}x{result.Value.Height}" : "cancelled")}");
             tcs.TrySetResult(result);
         }
@@ -700,13 +700,13 @@ public partial class App : Application
         {
             // Cancellation or failure must still tear down the overlay; a close error is ignored
             // so the original outcome reaches tcs.
-            try { windowForClose?.CancelSelection(); } catch { }
+            try { selectionWindow?.CancelSelection(); } catch { }
             tcs.TrySetCanceled(cancellationToken);
         }
         catch (Exception ex)
         {
             Log.Error(ex, "Region selection failed");
-            try { windowForClose?.CancelSelection(); } catch { }
+            try { selectionWindow?.CancelSelection(); } catch { }
             tcs.TrySetException(ex);
         }
         finally

@@ -317,11 +317,11 @@ public sealed class TrayIconService : IDisposable
         }
 
         // Size against the highest monitor scale so labels fit on any monitor.
-        double rate = TrayMenuLayout.ComputeItemMinWidth(
+        double minWidth = TrayMenuLayout.ComputeItemMinWidth(
             labels, 1d, ShellPopupNative.GetMaxMonitorScale(), TrayMenuLabelMeasurer.Measure);
         // A result of 0 means no label has a measurable width, so existing MinWidth values are
         // left alone.
-        if (rate <= 0d)
+        if (minWidth <= 0d)
         {
             return;
         }
@@ -329,7 +329,7 @@ public sealed class TrayIconService : IDisposable
         foreach (var item in items)
         {
             // All items get the same floor so the menu keeps one column width.
-            item.MinWidth = rate;
+            item.MinWidth = minWidth;
         }
     }
 
@@ -549,7 +549,7 @@ internal static class TrayMenuLayout
             return 0d;
         }
 
-        var renderIn = widest + ItemChromeWidth;
+        var unscaledWidth = widest + ItemChromeWidth;
         var ratio = targetRasterizationScale / hostRasterizationScale;
         // The ratio is clamped at 1 so the result never drops below the unscaled width. For
         // example, a target of 1.25 on a host of 1.5 gives 0.83, which becomes 1.
@@ -558,7 +558,7 @@ internal static class TrayMenuLayout
             ratio = 1d;
         }
         // Rounded up so fractional widths never clip a label by a pixel.
-        return Math.Ceiling(renderIn * ratio);
+        return Math.Ceiling(unscaledWidth * ratio);
     }
 
     private static void EnsurePositiveFinite(double value, string paramName)
