@@ -10,6 +10,7 @@ using ScreenshotCapture.Core.Models;
 using ScreenshotCapture.Editor;
 using ScreenshotCapture.Editor.Elements;
 using ScreenshotCapture.Editor.Operations;
+using ScreenshotCapture.Editor.Rendering;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
 
@@ -258,8 +259,8 @@ public sealed partial class EditorWindow
         }
 
         // A text element under edit or selected takes Ctrl+plus as a font-size step instead of a
-        // stroke change. The cast lets the ?? operator combine the two types.
-        if ((_editingText ?? (EditorElement?)_selectedElement) is TextElement textElement)
+        // stroke change.
+        if ((_editingText ?? _selectedElement) is TextElement textElement)
         {
             ApplyFontSizeStep(textElement, 1);
         }
@@ -293,7 +294,7 @@ public sealed partial class EditorWindow
             return;
         }
 
-        if ((_editingText ?? (EditorElement?)_selectedElement) is TextElement textElement)
+        if ((_editingText ?? _selectedElement) is TextElement textElement)
         {
             ApplyFontSizeStep(textElement, -1);
         }
@@ -387,7 +388,7 @@ public sealed partial class EditorWindow
 
         // Each click multiplies by 1.25, up to the ScrollViewer's MaxZoomFactor of 10. Example:
         // 1.0 becomes 1.25, then 1.5625.
-        ActiveSession.ZoomLevel = Math.Min(ActiveSession.ZoomLevel * 1.25, 10.0);
+        ActiveSession.ZoomLevel = Math.Min(ActiveSession.ZoomLevel * 1.25, ViewportFit.MaxZoom);
         // ChangeView takes a float zoom factor. Null offsets leave the scroll position to the
         // control.
         _activeScrollViewer.ChangeView(null, null, (float)ActiveSession.ZoomLevel);
@@ -402,7 +403,7 @@ public sealed partial class EditorWindow
         }
 
         // Each click divides by 1.25, down to the MinZoomFactor of 0.1.
-        ActiveSession.ZoomLevel = Math.Max(ActiveSession.ZoomLevel / 1.25, 0.1);
+        ActiveSession.ZoomLevel = Math.Max(ActiveSession.ZoomLevel / 1.25, ViewportFit.MinZoom);
         _activeScrollViewer.ChangeView(null, null, (float)ActiveSession.ZoomLevel);
         UpdateStatusBar();
     }
@@ -1105,8 +1106,8 @@ public sealed partial class EditorWindow
         // Lines, handle borders and handle sizes use ToImage, so they stay the same on-screen size
         // at any zoom.
         var stroke = ToImage(1);   // hairline, handle border and connector width
-        var spacing = ToImage(RotateScreenOffset);
-        var handles = ElementGeometry.Handles(element, spacing);
+        var rotateOffset = ToImage(RotateScreenOffset);
+        var handles = ElementGeometry.Handles(element, rotateOffset);
 
         // A dark solid outline under a light dashed one stays visible on both light
         // and dark captures.
@@ -1281,7 +1282,7 @@ public sealed partial class EditorWindow
         SetCanvasCursor(ToolCursorShape());
     }
 
-    // ---- inline text editing ----
+    // ---- double-tap, element context menu and element shortcuts ----
 
     private void OnCanvasDoubleTapped(object sender, Microsoft.UI.Xaml.Input.DoubleTappedRoutedEventArgs e)
     {
@@ -1596,7 +1597,7 @@ public sealed partial class EditorWindow
             AcceptsReturn = true,
             TextWrapping = Microsoft.UI.Xaml.TextWrapping.NoWrap,
             FontFamily = new Microsoft.UI.Xaml.Media.FontFamily(element.FontFamily),
-            FontSize = element.FontSize * 96.0 / 72.0,   // points -> DIP at 96 DPI (same as TextElement)
+            FontSize = element.FontSize * TextLayout.PointToPixel,   // points -> DIP at 96 DPI
             FontWeight = element.Bold ? Microsoft.UI.Text.FontWeights.Bold : Microsoft.UI.Text.FontWeights.Normal,
             FontStyle = element.Italic ? Windows.UI.Text.FontStyle.Italic : Windows.UI.Text.FontStyle.Normal,
             Foreground = fontBrush,
@@ -1830,7 +1831,7 @@ public sealed partial class EditorWindow
             // The element under edit is not yet a recorded change, so no undo step is made here;
             // commit records it.
             _editingText.FontSize = ActiveSession.CurrentFontSize;
-            _textEditor.FontSize = _editingText.FontSize * 96.0 / 72.0;
+            _textEditor.FontSize = _editingText.FontSize * TextLayout.PointToPixel;
             ElementGeometry.FitText(_editingText);
             PositionInlineTextBox(_textEditor, _editingText);
             UpdateSelectionAdorner();

@@ -36,7 +36,7 @@ public sealed partial class EditorWindow : Window
     private Windows.Foundation.Point _dragStart;
     private UIElement? _dragPreview;
     private int _tabCounter;
-    private bool _isClosing;
+    private bool _isClosed;
     /// <summary>
     /// Last placement seen while not minimized; it is what gets saved on close.
     /// </summary>
@@ -55,7 +55,7 @@ public sealed partial class EditorWindow : Window
     private bool _syncingFontSizeCombo;
 
     /// <summary>True once the window has closed; async post-actions should not touch it then.</summary>
-    public bool IsClosed => _isClosing;
+    public bool IsClosed => _isClosed;
 
     /// <summary>Raised when the user clicks the About button; the host opens the About surface.</summary>
     public event EventHandler? AboutRequested;
@@ -119,7 +119,7 @@ public sealed partial class EditorWindow : Window
     private void OnEditorWindowClosed(object sender, WindowEventArgs args)
     {
         // Set first, so async work that checks IsClosed stops touching the window.
-        _isClosing = true;
+        _isClosed = true;
         // Not awaited; Closed handlers cannot wait, and the method logs its own failures.
         _ = PersistPlacementAsync();
     }
@@ -229,8 +229,8 @@ public sealed partial class EditorWindow : Window
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             ZoomMode = ZoomMode.Enabled,
-            MinZoomFactor = 0.1f,
-            MaxZoomFactor = 10f,
+            MinZoomFactor = (float)ViewportFit.MinZoom,
+            MaxZoomFactor = (float)ViewportFit.MaxZoom,
             Background = surfaceBrush,
             Content = canvas,
         };
@@ -286,7 +286,7 @@ public sealed partial class EditorWindow : Window
             scrollViewer.SizeChanged += OnSizeChanged;
         }
 
-        void OnSizeChanged(object sender2, SizeChangedEventArgs args)
+        void OnSizeChanged(object sender, SizeChangedEventArgs args)
         {
             if (!TryApplyFitToViewport(session, scrollViewer))
             {
@@ -403,11 +403,10 @@ public sealed partial class EditorWindow : Window
             return;
         }
 
-        // Must match the XAML combo items in order, since the index chosen here is the combo's
-        // SelectedIndex.
-        var allowed = new[] { 1, 2, 3, 5, 8, 10, 15, 20 };
         var current = (int)Math.Round(ActiveSession.CurrentStrokeThickness);
-        var index = Array.IndexOf(allowed, Math.Clamp(current, 1, 20));
+        // ThicknessSteps matches the XAML combo items in order, so the index found here is the
+        // combo's SelectedIndex.
+        var index = Array.IndexOf(ThicknessSteps, Math.Clamp(current, 1, 20));
         // A value that is not a preset selects index 1, the 2 px item, which is also the XAML
         // default.
         ThicknessCombo.SelectedIndex = index >= 0 ? index : 1;
