@@ -132,7 +132,7 @@ public sealed class EditorSession
     public double CurrentFontSize
     {
         get => _fontSize;
-        set => _fontSize = Math.Clamp(value, 4.0, 400.0);
+        set => _fontSize = Math.Clamp(value, ElementGeometry.MIN_FONT_SIZE, ElementGeometry.MAX_FONT_SIZE);
     }
 
     /// <summary>
@@ -201,14 +201,13 @@ public sealed class EditorSession
         // One above the current highest, not Count, so gaps left by removals do not cause clashes;
         // e.g. ZOrders 0 and 5 give 6.
         element.ZOrder = _elements.Count == 0 ? 0 : _elements.Max(e => e.ZOrder) + 1;
-        var captured = element;
 
         // The element is only added when Push runs the redo action; if Push does not execute it,
         // nothing appears.
         _undoRedo.Push(new UndoableAction(
             $"Add {element.ToolType}",
-            () => _elements.Add(captured),
-            () => _elements.Remove(captured)));
+            () => _elements.Add(element),
+            () => _elements.Remove(element)));
     }
 
     // ---- Z-order & layer management ----
@@ -227,13 +226,10 @@ public sealed class EditorSession
             return;
         }
 
-        var captured = element;
-        var capturedIndex = index;
-
         _undoRedo.Push(new UndoableAction(
             $"Remove {element.ToolType}",
-            () => _elements.Remove(captured),
-            () => _elements.Insert(Math.Min(capturedIndex, _elements.Count), captured)));
+            () => _elements.Remove(element),
+            () => _elements.Insert(Math.Min(index, _elements.Count), element)));
     }
 
     /// <summary>
@@ -467,12 +463,11 @@ public sealed class EditorSession
     /// <returns>The flattened image bytes.</returns>
     public byte[] FlattenToImage()
     {
-        var all = GetElements();
         var before = _currentImage;
         var originalElements = new List<EditorElement>(_elements);
         // Pushed to history like crop, so undo brings the image and the elements back before any
         // earlier entry that refers to them runs.
-        var rendered = ElementRenderer.RenderElements(_currentImage, all);
+        var rendered = ElementRenderer.RenderElements(_currentImage, GetElements());
         _undoRedo.Push(new UndoableAction(
             "Flatten",
             () =>

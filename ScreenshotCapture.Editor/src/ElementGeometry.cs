@@ -3,8 +3,8 @@ namespace ScreenshotCapture.Editor;
 public static class ElementGeometry
 {
     private const int MIN_SIZE = 4;
-    private const double MIN_FONT_SIZE = 4;
-    private const double MAX_FONT_SIZE = 400;
+    internal const double MIN_FONT_SIZE = 4;
+    internal const double MAX_FONT_SIZE = 400;
     private const double ROTATION_SNAP_DEGREES = 15;
 
     private static readonly (SelectionHandle Handle, double X, double Y)[] BoxHandles =
@@ -223,8 +223,7 @@ public static class ElementGeometry
         var (dirX, dirY) = Direction(handle);
         // Atan2 of the handle direction plus rotation; e.g. the SE handle on an element rotated 30
         // degrees gives 45 + 30 = 75. Handles with no direction give 0 plus rotation.
-        var angle = Math.Atan2(dirY, dirX) * 180.0 / Math.PI + element.Rotation;
-        return angle;
+        return Math.Atan2(dirY, dirX) * 180.0 / Math.PI + element.Rotation;
     }
 
     private static double RotationTowards(CanvasPoint center, CanvasPoint pointer, bool snap)

@@ -10,7 +10,7 @@ public static class RotateOperation
     public static byte[] Rotate(byte[] png, float degrees)
     {
         var turn = (((int)degrees % 360) + 360) % 360;
-        var flip = turn switch
+        var rotation = turn switch
         {
             0 => RotateFlipType.RotateNoneFlipNone,
             90 => RotateFlipType.Rotate90FlipNone,
@@ -21,7 +21,7 @@ public static class RotateOperation
 
         using var input = new MemoryStream(png);
         using var bitmap = new Bitmap(input);
-        bitmap.RotateFlip(flip);
+        bitmap.RotateFlip(rotation);
         using var output = new MemoryStream();
         bitmap.Save(output, ImageFormat.Png);
         return output.ToArray();

@@ -149,7 +149,7 @@ public static class ElementRenderer
         using var format = TextLayout.CreateFormat();
         using var brush = new SolidBrush(ParseColor(element.StrokeColor));
         // Bounds.Y is the top of the measured block, so drawing at the rect origin matches the measured glyph position.
-        g.DrawString(element.Text, font, brush, element.Bounds.X, (float)element.Bounds.Y, format);
+        g.DrawString(element.Text, font, brush, element.Bounds.X, element.Bounds.Y, format);
     }
 
     private static void RenderNumber(Graphics g, NumberElement element)
@@ -262,14 +262,14 @@ public static class ElementRenderer
         attrs.SetColorMatrix(grayscale);
 
         // Clone the whole bitmap and draw it back through the grayscale matrix.
-        using var converted = (Bitmap)bitmap.Clone();
-        g.DrawImage(converted,
+        using var source = (Bitmap)bitmap.Clone();
+        g.DrawImage(source,
             new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
             0, 0, bitmap.Width, bitmap.Height,
             GraphicsUnit.Pixel, attrs);
 
         // Restore the element bounds from the unconverted copy.
-        using var inner = converted.Clone(region, bitmap.PixelFormat);
+        using var inner = source.Clone(region, bitmap.PixelFormat);
         g.DrawImage(inner, region);
     }
 
@@ -286,10 +286,10 @@ public static class ElementRenderer
         using var source = (Bitmap)bitmap.Clone();
         // The bitmap is shrunk by this divisor, not blurred repeatedly; a 1920x1080 image becomes
         // 240x135 and is then scaled back up.
-        const int iterations = 8;
+        const int downscaleFactor = 8;
         // The floor of 1 keeps images smaller than 8px from producing a zero-sized bitmap.
-        var width = Math.Max(1, bitmap.Width / iterations);
-        var height = Math.Max(1, bitmap.Height / iterations);
+        var width = Math.Max(1, bitmap.Width / downscaleFactor);
+        var height = Math.Max(1, bitmap.Height / downscaleFactor);
 
         using var blurred = new Bitmap(width, height);
         using (var tempG = Graphics.FromImage(blurred))
