@@ -125,9 +125,9 @@ internal static class ScreenCapture
         {
             // GDI returns rows bottom-up for a positive biHeight, so row 0 of the output is read
             // from the last source row; for height 3, output row 0 comes from source row 2.
-            int sourceRow = (height - 1 - row) * bytesPerRow;
-            int destRow = row * bytesPerRow;
-            Buffer.BlockCopy(bits, sourceRow, image, destRow, bytesPerRow);
+            int sourceOffset = (height - 1 - row) * bytesPerRow;
+            int destOffset = row * bytesPerRow;
+            Buffer.BlockCopy(bits, sourceOffset, image, destOffset, bytesPerRow);
         }
 
         return new ScreenFrame(image, width, height, bytesPerRow);
@@ -180,9 +180,7 @@ internal static class ScreenCapture
             // (which reads from the HBITMAP handle directly).
             DeselectCaptureBitmapOrThrow(gdi, memDc, ref oldBitmap);
 
-            var pngData = convertToPng(hBitmap, w, h);
-
-            return (pngData, w, h);
+            return (convertToPng(hBitmap, w, h), w, h);
         }
         finally
         {
@@ -266,11 +264,11 @@ internal static class ScreenCapture
         if (titleLength <= 0) return string.Empty;
 
         // One extra char leaves room for the terminating null that GetWindowText writes.
-        var sb = new char[titleLength + 1];
-        int copied = NativeMethods.GetWindowText(hwnd, sb, sb.Length);
+        var titleChars = new char[titleLength + 1];
+        int copied = NativeMethods.GetWindowText(hwnd, titleChars, titleChars.Length);
         // Only the copied count is used, since the text may have shortened since its length was
         // read.
-        return copied > 0 ? new string(sb, 0, copied) : string.Empty;
+        return copied > 0 ? new string(titleChars, 0, copied) : string.Empty;
     }
 
     internal static void EnsureCompleteScanlineRead(int linesCopied, int expectedHeight)

@@ -32,9 +32,9 @@ public sealed class FileDestination : IDestinationHandler
         ArgumentNullException.ThrowIfNull(imageData);
         ArgumentException.ThrowIfNullOrWhiteSpace(suggestedFileName);
 
-        var s = _configStore.Current;
+        var settings = _configStore.Current;
 
-        var directory = s.OutputDirectory;
+        var directory = settings.OutputDirectory;
         if (string.IsNullOrWhiteSpace(directory))
         {
             directory = Path.Combine(
@@ -42,13 +42,13 @@ public sealed class FileDestination : IDestinationHandler
                 "Screenshots");
         }
 
-        var pattern = !string.IsNullOrWhiteSpace(s.FileNamePattern)
-            ? s.FileNamePattern
+        var pattern = !string.IsNullOrWhiteSpace(settings.FileNamePattern)
+            ? settings.FileNamePattern
             : "Screenshot_{timestamp}";
 
         // Null, unknown or unsupported formats all fall back to png; "JPEG" gives "jpg" and ".TIF"
         // gives "tiff".
-        var ext = NormalizeExtension(s.DefaultFileFormat);
+        var ext = NormalizeExtension(settings.DefaultFileFormat);
         // Sanitizing runs after placeholders are resolved, so characters produced by the pattern
         // are also replaced. For example, pattern "Shot_{counter}" on the seventh save gives
         // "Shot_7.png".
