@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using ScreenshotCapture.App.Services;
 using ScreenshotCapture.Capture;
